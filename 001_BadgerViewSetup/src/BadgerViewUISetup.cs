@@ -3,11 +3,11 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Net;
 using System.Text;
-using ZaldeMexDevices;
+using DataBadgerDevices;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Security.Cryptography;
-using ZaldeMexComms;
+using DataBadgerComms;
 
 namespace BadgerViewSetup
 {
@@ -98,13 +98,13 @@ namespace BadgerViewSetup
         };
 
         deviceCommands command = new deviceCommands();
-        ZaldeMexCommunications comms = new ZaldeMexCommunications();
+        DataBadgerCommunications comms = new DataBadgerCommunications();
 
         /// <summary>
         /// Reads every readable device setting over one connection and stores the decoded text in
         /// deviceSettingsValue. Error codes: nonzero from connect, 3 on an exception.
         /// </summary>
-        public ZaldeMexSmartDevice updateDeviceSettingInfo(ZaldeMexSmartDevice targetDevice, ref int error)
+        public DataBadgerSmartDevice updateDeviceSettingInfo(DataBadgerSmartDevice targetDevice, ref int error)
         {
             try
             {
@@ -279,7 +279,7 @@ namespace BadgerViewSetup
         /// Reads the data settings the same way, but it reports no error code and keeps whatever
         /// values were decoded before a failure.
         /// </summary>
-        public ZaldeMexSmartDevice updateDataSettingInfo(ZaldeMexSmartDevice targetDevice)
+        public DataBadgerSmartDevice updateDataSettingInfo(DataBadgerSmartDevice targetDevice)
         {
             int error = 0;
             byte[] commandBuff = new byte[] { command.MBTC_TCPIP, command.MBTC_READ, command.DeviceLabel };
@@ -375,7 +375,7 @@ namespace BadgerViewSetup
         /// unparsable input and 2 for a failed send. With closeConnection false, the caller can
         /// batch several writes on one connection.
         /// </summary>
-        public ZaldeMexSmartDevice updateDeviceSetting(ZaldeMexSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
+        public DataBadgerSmartDevice updateDeviceSetting(DataBadgerSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
         {
             error = 0;
             byte[] commandBuff = new byte[0];
@@ -502,7 +502,7 @@ namespace BadgerViewSetup
             return targetDevice;
         }
 
-        public ZaldeMexSmartDevice updateDataSetting(ZaldeMexSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
+        public DataBadgerSmartDevice updateDataSetting(DataBadgerSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
         {
             error = 0;
             byte[] commandBuff = new byte[0];
