@@ -629,11 +629,11 @@ namespace DataBadgerComms
             int receiveSize = 0;
             byte[] receiveDataBytes = new byte[64];
 
-            // An out-of-range channel only sets the error, and connectDevice resets it to 0 on
-            // success, so the read still goes ahead.
-            if (channel > targetDevice.numChannels)
+            // Channels are 0-based, so numChannels itself is out of range too.
+            if (channel < 0 || channel >= targetDevice.numChannels)
             {
                 error = -1;
+                return readValue;
             }
 
             // Data channels are addressed starting at 1 on the wire, but the multiplier list below
