@@ -378,6 +378,7 @@ namespace BadgerViewSetup
         public DataBadgerSmartDevice updateDeviceSetting(DataBadgerSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
         {
             error = 0;
+            int disconnectError = 0;        // disconnectDevice always sets its error to 0, so it gets its own
             byte[] commandBuff = new byte[0];
             byte[] replyBuffer = new byte[64];
 
@@ -441,7 +442,7 @@ namespace BadgerViewSetup
                         error = 1;
                         if (closeConnection)
                         {
-                            targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                            targetDevice = comms.disconnectDevice(ref disconnectError, targetDevice);
                         }
                         return targetDevice;
                     }
@@ -459,7 +460,7 @@ namespace BadgerViewSetup
                         error = 1;
                         if (closeConnection)
                         {
-                            targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                            targetDevice = comms.disconnectDevice(ref disconnectError, targetDevice);
                         }
                         return targetDevice;
                     }
@@ -487,8 +488,6 @@ namespace BadgerViewSetup
             //send copied commandBuff
             recBytes = comms.sendReceiveData(targetDevice, commandBuff, ref replyBuffer);
 
-            // Error 2 is set before the optional disconnect, and that disconnect takes the same
-            // ref, so it may overwrite the code.
             if (recBytes < 0)
             {
                 error = 2;
@@ -496,7 +495,7 @@ namespace BadgerViewSetup
 
             if (closeConnection)
             {
-                targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                targetDevice = comms.disconnectDevice(ref disconnectError, targetDevice);
             }
 
             return targetDevice;
@@ -505,6 +504,7 @@ namespace BadgerViewSetup
         public DataBadgerSmartDevice updateDataSetting(DataBadgerSmartDevice targetDevice, int currentRow, string data, ref int recBytes, bool closeConnection, ref int error)
         {
             error = 0;
+            int disconnectError = 0;        // disconnectDevice always sets its error to 0, so it gets its own
             byte[] commandBuff = new byte[0];
             byte[] replyBuffer = new byte[64];
 
@@ -551,7 +551,7 @@ namespace BadgerViewSetup
                         error = 1;
                         if (closeConnection)
                         {
-                            targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                            targetDevice = comms.disconnectDevice(ref disconnectError, targetDevice);
                         }
                         return targetDevice;
                     }
@@ -575,7 +575,7 @@ namespace BadgerViewSetup
 
             if (closeConnection)
             {
-                targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                targetDevice = comms.disconnectDevice(ref disconnectError, targetDevice);
             }
 
             return targetDevice;
