@@ -1163,6 +1163,7 @@ namespace DataBadgerComms
                 if (!SocketIsDisposed(targetDevice))
                 {
                     targetDevice.sListener.Close();
+                    targetDevice.socketDisposed = true;     // so the next exchange reconnects
                 }
 
                 return -1;

@@ -64,6 +64,18 @@ namespace BadgerView.Tests
             Assert.Equal(new object[] { "21.5", "K" }, fixture.seekDataValues);
             Assert.Equal("Enabled", found.deviceSettingsValue[found.deviceSettingsNames.IndexOf("DHCP")]);
             Assert.Equal(new string[] { "Lab", "Office" }, found.deviceSettingsOptions[found.deviceSettingsNames.IndexOf("WiFi Networks")]);
+
+            // An empty label gets no reply; the model is still read on a new connection.
+            List<DataBadgerSmartDevice> again = new List<DataBadgerSmartDevice>();
+            string errors = "";
+            string errorString = "";
+
+            comms.writeDeviceSetting(found, 0, "", ref errorString);
+            comms.seekDevices(ref errors, ref again);
+            comms.writeDeviceSetting(found, 0, "Badger-1", ref errorString);
+
+            Assert.Equal("", errors);
+            Assert.Equal("DataBadger", Assert.Single(again).model);
         }
 
         [Fact]
