@@ -841,7 +841,7 @@ namespace DataBadgerComms
                                                                     // the timeout, there is something wrong with either data xfer or the connected port. Disconnect and
                                                                     // Mark the port as stale.
             byte[] byteIn = new byte[1];
-            byte[] byteData = new byte[64];
+            byte[] byteData = new byte[message.Length + 5];        // the frame adds STA, length, CRC and ETX; one zero byte follows it
             byte[] dataReceived = new byte[0];
             receivedDataBuffer = new byte[2048];
             int dIterator = 0;
@@ -868,8 +868,7 @@ namespace DataBadgerComms
 
             byteIn[0] = command.ETX;
 
-            // The framed message is copied into a 64-byte buffer, so a framed message longer than
-            // 64 bytes makes this copy throw.
+            // The framed message is copied into a buffer one byte longer than the frame.
             Buffer.BlockCopy(message, 0, byteData, 0, message.Length);
 
             // Retries until a reply both passes the CRC and echoes the three command bytes that

@@ -140,9 +140,12 @@ namespace BadgerView.Tests
             serial = serial.deviceSettings(serial, ref unsupported);
 
             serial = comms.readDeviceSetting(serial, 0, ref errorString);
+            Assert.Equal("Badger-1", serial.deviceSettingsValue[0]);
+
+            serial = comms.writeDeviceSetting(serial, 0, "Bench rig 3, north wall, second shelf, left of the old scope", ref errorString);
             comms.writeDeviceData(ref error, serial, 2, 0.75);
 
-            Assert.Equal("Badger-1", serial.deviceSettingsValue[0]);
+            Assert.Equal("Bench rig 3, north wall, second shelf, left of the old scope", serial.deviceSettingsValue[0]);
             Assert.Equal(0.75, comms.readDeviceData(ref error, serial, 2));
             comms.disconnectDevice(ref error, serial);
         }
