@@ -827,6 +827,8 @@ namespace DataBadgerComms
                     break;
 
                 case 2:                     // Serial port send/receive
+                    // A port closed after a missed reply is opened again before sending.
+                    targetDevice = connectDevice(ref error, targetDevice);
                     receivedBytes = sendReceiveSerialData(targetDevice.activePort, message, ref receivedDataBuffer);
                     break;
             }
@@ -894,8 +896,8 @@ namespace DataBadgerComms
                 sw.Start();
 
                 // Busy-waits without sleeping. If nothing arrives within commsSerialTimeout the
-                // port is closed and disposed, and it cannot be reopened, so the caller must build
-                // a new SerialPort.
+                // port is closed and -1 (no reply) is returned; sendReceiveData opens the port
+                // again before the next exchange.
                 while (activePort.BytesToRead == 0)
                 {
                     if (sw.ElapsedMilliseconds > commsSerialTimeout)
@@ -903,7 +905,7 @@ namespace DataBadgerComms
                         activePort.Close();
                         activePort.Dispose();
                         Thread.Sleep(50);
-                        return 0;
+                        return -1;
                     }
                 }
 
@@ -912,11 +914,13 @@ namespace DataBadgerComms
                 int STALocation = 0;
                 int ETXLocation = 0;
                 startComms = false;
+                STAfound = false;                               // each attempt gathers a new reply
+                dataReceived = new byte[0];
+                receivedDataBuffer = new byte[2048];
 
 
                 // Bytes are gathered across reads until an ETX is seen exactly at STA + length +
-                // 1. STAfound is never reset, so on a retry this loop is skipped and the earlier
-                // buffer is unpacked again.
+                // 1.
                 while (STAfound == false)
                 {
                     if (activePort.BytesToRead > 0)
@@ -981,7 +985,7 @@ namespace DataBadgerComms
                             activePort.Close();
                             activePort.Dispose();
                             Thread.Sleep(50);
-                            return 0;
+                            return -1;
                         }
                    }
                 }
