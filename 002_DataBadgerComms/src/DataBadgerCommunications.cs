@@ -256,8 +256,10 @@ namespace DataBadgerComms
                             newDevices.Add(Devices[j]);
                             removeArrItem(ref sPortName, k);
                             // Stepping k back after the removal makes the same index be checked
-                            // again, since the next port name has shifted into it.
+                            // again, since the next port name has shifted into it; the port is
+                            // matched, so no other device is compared with it.
                             k--;
+                            break;
                         }
                     }
                 }
@@ -703,9 +705,10 @@ namespace DataBadgerComms
             {
                 case 1:
                     // The socket is rebuilt before every fresh connect because a closed Socket
-                    // cannot be reused for another connection.
+                    // cannot be reused for another connection; the old one is closed first.
                     if (false == targetDevice.sListener.Connected)
                     {
+                        targetDevice.sListener.Close();
                         targetDevice = createConnection(targetDevice);
 
                         connectDone.Reset();
@@ -733,6 +736,7 @@ namespace DataBadgerComms
                     if (targetDevice.sListener.Connected == false)
                     {
                         error = -1;
+                        targetDevice.sListener.Close();
                         targetDevice.socketDisposed = true;
                         return targetDevice;
                     }
@@ -1353,7 +1357,8 @@ namespace DataBadgerComms
 
                     bool freqSuccess;
                     double midResult;
-                    freqSuccess = double.TryParse(setting, out midResult);
+                    freqSuccess = double.TryParse(setting, out midResult)           // a value beyond the int range once scaled is refused too
+                        && Math.Abs(midResult * Convert.ToDouble(targetDevice.dataSettingsOptions[parameter][0])) <= int.MaxValue;
 
                     if (freqSuccess)
                     {
@@ -1371,8 +1376,9 @@ namespace DataBadgerComms
                     }
                     else
                     {
-                        // If parsing fails, the bare command is still sent without a value.
                         errorString = "Setting in incorrect format.";
+                        targetDevice = disconnectDevice(ref error, targetDevice);
+                        return targetDevice;
                     }
 
                     break;
@@ -1467,14 +1473,10 @@ namespace DataBadgerComms
                             {
                                 drTemp[i] = receiveMsg[i];
                             }
-                            // String settings are stored as dash-separated hex pairs here, while
-                            // readDeviceSetting decodes them as text.
-                            targetDevice.dataSettingsValue[parameter] = BitConverter.ToString(drTemp);
+                            targetDevice.dataSettingsValue[parameter] = Encoding.Default.GetString(drTemp);
                             break;
                         case SETTING_NUMBER:    //2
-                            // This checks the buffer's capacity, not replyLength, so a one-byte
-                            // reply also uses whatever byte sits in the second position.
-                            if (receiveMsg.Length >= 2)
+                            if (replyLength >= 2)
                             {
                                 targetDevice.dataSettingsValue[parameter] = (receiveMsg[0] << 8) + receiveMsg[1];
                             }
@@ -1584,7 +1586,8 @@ namespace DataBadgerComms
 
                     bool freqSuccess;
                     double midResult;
-                    freqSuccess = double.TryParse(setting, out midResult);
+                    freqSuccess = double.TryParse(setting, out midResult)           // a value beyond the int range once scaled is refused too
+                        && Math.Abs(midResult * Convert.ToDouble(targetDevice.deviceSettingsOptions[parameter][0])) <= int.MaxValue;
 
                     if (freqSuccess)
                     {
@@ -1601,6 +1604,8 @@ namespace DataBadgerComms
                     else
                     {
                         errorString = "Setting in incorrect format.";
+                        targetDevice = disconnectDevice(ref error, targetDevice);
+                        return targetDevice;
                     }
 
                     break;                
