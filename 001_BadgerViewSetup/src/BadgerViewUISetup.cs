@@ -102,7 +102,8 @@ namespace BadgerViewSetup
 
         /// <summary>
         /// Reads every readable device setting over one connection and stores the decoded text in
-        /// deviceSettingsValue. Error codes: nonzero from connect, 3 on an exception.
+        /// deviceSettingsValue. Error codes: nonzero from connect, 2 for no reply, 3 on an
+        /// exception.
         /// </summary>
         public DataBadgerSmartDevice updateDeviceSettingInfo(DataBadgerSmartDevice targetDevice, ref int error)
         {
@@ -139,10 +140,11 @@ namespace BadgerViewSetup
 
                     recBytes = comms.sendReceiveData(targetDevice, commandBuff, ref replyBuffer);
 
-                    // This returns without disconnecting and leaves error as it was. The data path
-                    // disconnects before returning.
+                    // No reply ends the read with error 2, after disconnecting as the data path does.
                     if (recBytes < 0)
                     {
+                        targetDevice = comms.disconnectDevice(ref error, targetDevice);
+                        error = 2;
                         return targetDevice;
                     }
 
@@ -181,12 +183,10 @@ namespace BadgerViewSetup
                             {
                                 data1[i] = replyBuffer[i];
                             }
-                            // Each of the four bytes is shifted by 24 and the results are added,
-                            // not combined big-endian, and the sum is divided by the scale factor
-                            // held in dataSettingsOptions for the same index. The reply must hold
-                            // at least four bytes or the indexing throws and the outer catch sets
-                            // error to 3.
-                            double convertedOutput = ((data1[0] << 24) + (data1[1] << 24) + (data1[2] << 24) + (data1[3] << 24)) / Convert.ToDouble(targetDevice.dataSettingsOptions[x]);
+                            // The four bytes are read big-endian and divided by the first option
+                            // string as the scale factor. The reply must hold at least four bytes
+                            // or the indexing throws and the outer catch sets error to 3.
+                            double convertedOutput = ((data1[0] << 24) + (data1[1] << 16) + (data1[2] << 8) + (data1[3])) / Convert.ToDouble(targetDevice.deviceSettingsOptions[x][0]);
                             targetDevice.deviceSettingsValue[x] = convertedOutput.ToString();
                             break;
                         case 0x07:  //hex output / fixed
@@ -268,7 +268,8 @@ namespace BadgerViewSetup
             catch (Exception)
             {
                 // Any exception, including a decode failure partway through the loop, ends with
-                // error 3. Values decoded before it stay set, and the disconnect is skipped.
+                // error 3 after disconnecting. Values decoded before it stay set.
+                targetDevice = comms.disconnectDevice(ref error, targetDevice);
                 error = 3;
             }
 
@@ -289,6 +290,11 @@ namespace BadgerViewSetup
             try
             {
                 targetDevice = comms.connectDevice(ref error, targetDevice);
+
+                if (error != 0)
+                {
+                    return targetDevice;
+                }
 
                 for (int x = 0; x < targetDevice.dataSettingsNames.Count; x++)
                 {
@@ -316,15 +322,14 @@ namespace BadgerViewSetup
                             {
                                 data[i] = replyBuffer[i];
                             }
-                            targetDevice.dataSettingsValue[x] = BitConverter.ToString(data);
+                            targetDevice.dataSettingsValue[x] = Encoding.Default.GetString(data);
                             break;
                         case 0x02:      //string w/ file output
                             break;
                         case 0x03:      //list string
                             string[] stringarray = targetDevice.dataSettingsOptions[x];
-                            // Any exception here, including an index outside the options, is
-                            // swallowed. The loop and the disconnect are skipped and the caller
-                            // gets no error code.
+                            // Any exception here, including an index outside the options, ends
+                            // the loop and disconnects, and the caller gets no error code.
                             targetDevice.dataSettingsValue[x] = stringarray[replyBuffer[0]];
                             break;
                         case 0x04:      //list string w/ file output
@@ -364,7 +369,7 @@ namespace BadgerViewSetup
             }
             catch(Exception)
             {
-
+                targetDevice = comms.disconnectDevice(ref error, targetDevice);
             }
 
             return targetDevice;
@@ -422,15 +427,16 @@ namespace BadgerViewSetup
                     commandBuff = commandBuff.Concat(payload).ToArray();
                     break;
                 case 0x06:      //update number for parsing
-                    bool inputCheck = double.TryParse(data, out double temp4);
+                    bool inputCheck = double.TryParse(data, out double temp4)       // a value beyond the int range once scaled is bad input too
+                        && Math.Abs(temp4 * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0])) <= int.MaxValue;
                     if (inputCheck)
                     {                        
                         
-                        // The entered value is multiplied by the scale factor before it is rounded
-                        // to an int, so with a factor of 100, "12.34" becomes 1234 and is sent
-                        // big-endian as 00 00 04 D2. Convert.ToInt32 rounds half to even and
-                        // throws on values outside the int range, and nothing here catches that.
-                        double temp5 = Convert.ToDouble(data) * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow]); ;                                              
+                        // The entered value is multiplied by the first option string as the scale
+                        // factor before it is rounded to an int, so with a factor of 100, "12.34"
+                        // becomes 1234 and is sent big-endian as 00 00 04 D2. Convert.ToInt32
+                        // rounds half to even.
+                        double temp5 = Convert.ToDouble(data) * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0]); ;                                              
                         int temp2 = Convert.ToInt32(temp5);                                                
                         var datalenReg2 = new[] { (byte)(temp2 >> 24), (byte)(temp2 >> 16), (byte)(temp2 >> 8), (byte)temp2 };            //parameters need to be byte values
                         commandBuff = commandBuff.Concat(datalenReg2).ToArray();                        
@@ -512,6 +518,11 @@ namespace BadgerViewSetup
 
             //connect to device
             targetDevice = comms.connectDevice(ref error, targetDevice);
+
+            if (error != 0)
+            {
+                return targetDevice;
+            }
            
             switch (targetDevice.dataSettingsEntryType[currentRow])
             {
@@ -535,7 +546,8 @@ namespace BadgerViewSetup
                     commandBuff = commandBuff.Concat(payload).ToArray();
                     break;
                 case 0x06:      //update number for parsing
-                    bool inputCheck = double.TryParse(data, out double temp4);                    
+                    bool inputCheck = double.TryParse(data, out double temp4)       // a value beyond the int range once scaled is bad input too
+                        && Math.Abs(temp4 * Convert.ToDouble(targetDevice.dataSettingsOptions[currentRow][0])) <= int.MaxValue;
                     if (inputCheck)
                     {
                         // The factor comes from the first option string, which matches the read
