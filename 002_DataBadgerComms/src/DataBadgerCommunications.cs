@@ -923,8 +923,7 @@ namespace DataBadgerComms
                 receivedDataBuffer = new byte[2048];
 
 
-                // Bytes are gathered across reads until an ETX is seen exactly at STA + length +
-                // 1.
+                // Bytes are gathered across reads until an ETX is seen exactly at STA + length + 1.
                 while (STAfound == false)
                 {
                     if (activePort.BytesToRead > 0)
