@@ -1412,7 +1412,6 @@ namespace DataBadgerComms
             byte[] sendMsg = new byte[0];                               // Send buffer
             byte[] receiveMsg = new byte[64];                           // Receive buffer
             int replyLength = 0;
-            int error = 0;
             uint properRead = 0;
             sendMsg = targetDevice.dataSettingsRead[parameter];
 
@@ -1431,14 +1430,12 @@ namespace DataBadgerComms
 
             if (replyLength < 0)                                                                // No data means error.
             {
-                error = 2;
                 errorString = "Read unsuccessful. No reply from device";
                 return targetDevice;
             }
 
             if (replyLength <= 0)                                                               // No data means error, exit and dont read
             {
-                error = 2;
                 errorString = "Read unsuccessful. No reply from device";
                 return targetDevice;
             }
