@@ -159,7 +159,7 @@ namespace DataBadgerComms
 
             int receivedBytes = 0;
             int i = 0;
-            List<string> LocalIPAddress = new List<string>();
+            List<string> setupPortNames = new List<string>();
             List<string> RemoteIPAddress = new List<string>();
             NetworkInterface[] nics = NetworkInterface.GetAllNetworkInterfaces();
             List<IPEndPoint> ipEndpointList = new List<IPEndPoint>();
@@ -200,7 +200,7 @@ namespace DataBadgerComms
                         continue;
                     }
 
-                    if (IsPrivateIPv4(UnicastIPAddressInformation.Address.GetAddressBytes()))
+                    if (IsLinkLocalIPv4(UnicastIPAddressInformation.Address.GetAddressBytes()))
                     {
                         continue; 
                     }
@@ -283,7 +283,7 @@ namespace DataBadgerComms
 
             for (int k = 0; k < sPortName.Length; k++)
             {
-                int errorthe = 0;
+                int idMismatches = 0;
                 var port = sPortName[k].ToString();
                 SerialPort activePort = new SerialPort(port, serialBaud, Parity.None, 8, StopBits.One);
 
@@ -298,7 +298,7 @@ namespace DataBadgerComms
 
                     if (receivedBytes > 0)
                     {
-                        errorthe = 0;
+                        idMismatches = 0;
 
                         // A port matches only if every received byte equals the setup-mode ID at
                         // the same position. A reply longer than the ID is rejected, but a shorter
@@ -309,22 +309,20 @@ namespace DataBadgerComms
                             {
                                 if (receiveDataBytes[i] != USB_ID_SETUP[i])
                                 {
-                                    errorthe++;
+                                    idMismatches++;
                                     break;
                                 }
                             }
                             else
                             {
-                                errorthe++;
+                                idMismatches++;
                                 break;
                             }
                         }
 
-                        if (errorthe == 0)
+                        if (idMismatches == 0)
                         {
-                            // Despite the list's name, it holds serial port names that answered
-                            // with the setup ID.
-                            LocalIPAddress.Add(sPortName[k]);
+                            setupPortNames.Add(sPortName[k]);
                         }
                     }
 
@@ -343,10 +341,10 @@ namespace DataBadgerComms
             }
 
             // Generate new objects for the serial devices
-            for (i = 0; i < LocalIPAddress.Count; i++)
+            for (i = 0; i < setupPortNames.Count; i++)
             {
                 newDevices.Add(new DataBadgerSmartDevice());
-                newDevices[newDevices.Count - 1].commChannel = LocalIPAddress[i];
+                newDevices[newDevices.Count - 1].commChannel = setupPortNames[i];
                 newDevices[newDevices.Count - 1].commInterface = 2;
             }
 
@@ -390,8 +388,8 @@ namespace DataBadgerComms
             }
 
             // Remove duplicate elements
-            HashSet<string> unRDevice = new HashSet<string>(RemoteIPAddress);
-            RemoteIPAddress = unRDevice.ToList();
+            HashSet<string> uniqueAddresses = new HashSet<string>(RemoteIPAddress);
+            RemoteIPAddress = uniqueAddresses.ToList();
 
 
             IPHostEntry host = Dns.GetHostEntry(Dns.GetHostName());
@@ -1794,11 +1792,10 @@ namespace DataBadgerComms
         #endregion
 
         /// <summary>
-        /// Despite its name, this matches only the 169.254.x.x link-local range; seekDevices skips
-        /// those addresses when choosing where to broadcast, so every other IPv4 address is still
-        /// used.
+        /// Matches only the 169.254.x.x link-local range; seekDevices skips those addresses when
+        /// choosing where to broadcast, so every other IPv4 address is still used.
         /// </summary>
-        private static bool IsPrivateIPv4(byte[] ipv4Bytes) =>
+        private static bool IsLinkLocalIPv4(byte[] ipv4Bytes) =>
             ipv4Bytes[0] == 169 && ipv4Bytes[1] == 254;
 
         private class deviceCommands
