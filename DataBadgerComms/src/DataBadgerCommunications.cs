@@ -844,15 +844,14 @@ namespace DataBadgerComms
             Stopwatch sw = new Stopwatch();                         // This needs to be a rapid timeout and fast sending as it's local and over USB. Once it hits
                                                                     // the timeout, there is something wrong with either data xfer or the connected port. Disconnect and
                                                                     // Mark the port as stale.
-            byte[] byteIn = new byte[1];
             byte[] byteData = new byte[message.Length + 5];        // the frame adds STA, length, CRC and ETX; one zero byte follows it
             byte[] dataReceived = new byte[0];
             receivedDataBuffer = new byte[2048];
             int dIterator = 0;
 
             bool STAfound = false;
-            bool commsComplete = true;
-            bool CRCError = true;
+            bool crcError = true;
+            bool commandMismatch = true;
 
             int retryCounter = 0;
 
@@ -870,15 +869,13 @@ namespace DataBadgerComms
             // c1, c2, crc, 3.
             packUSBMessage(ref message);
 
-            byteIn[0] = command.ETX;
-
             // The framed message is copied into a buffer one byte longer than the frame.
             Buffer.BlockCopy(message, 0, byteData, 0, message.Length);
 
             // Retries until a reply both passes the CRC and echoes the three command bytes that
             // were sent. After three failed attempts the loop ends and returns whatever length the
             // last attempt produced.
-            while (commsComplete | CRCError)
+            while (crcError | commandMismatch)
             {
                 if (retryCounter >= 3)
                 {
@@ -890,9 +887,9 @@ namespace DataBadgerComms
 
                 Thread.Sleep(50);
 
-                // Writes message.Length + 1 bytes, one more than the frame holds. That extra byte
-                // comes from the zero-filled tail of byteData.
-                activePort.Write(byteData, 0, message.Length + byteIn.Length);
+                // Writes all of byteData, one byte more than the frame holds. That extra byte is
+                // its zero-filled tail.
+                activePort.Write(byteData, 0, byteData.Length);
 
                 sw.Reset();
                 sw.Start();
@@ -915,7 +912,6 @@ namespace DataBadgerComms
                 int messageLength = 0;
                 int STALocation = 0;
                 int ETXLocation = 0;
-                startComms = false;
                 STAfound = false;                               // each attempt gathers a new reply
                 dataReceived = new byte[0];
                 receivedDataBuffer = new byte[2048];
@@ -926,16 +922,15 @@ namespace DataBadgerComms
                 {
                     if (activePort.BytesToRead > 0)
                     {
-                        byte[] optemp = new byte[dataReceived.Length];
-                        optemp = dataReceived;
+                        byte[] previous = dataReceived;
 
-                        byte[] temp = new byte[activePort.BytesToRead];
+                        byte[] chunk = new byte[activePort.BytesToRead];
 
-                        receivedBytes = activePort.Read(temp, 0, activePort.BytesToRead);
+                        receivedBytes = activePort.Read(chunk, 0, activePort.BytesToRead);
 
-                        dataReceived = new byte[optemp.Length + temp.Length];
-                        optemp.CopyTo(dataReceived, 0);
-                        temp.CopyTo(dataReceived, optemp.Length);
+                        dataReceived = new byte[previous.Length + chunk.Length];
+                        previous.CopyTo(dataReceived, 0);
+                        chunk.CopyTo(dataReceived, previous.Length);
                     }
 
                     dIterator = 0;
@@ -992,22 +987,21 @@ namespace DataBadgerComms
                 }
 
                 // On return, receivedDataBuffer holds only the payload from offset 0, and
-                // receivedBytes is its length. The third argument is the CRC-error flag from the
-                // unpack and drives the retry.
-                receivedBytes = unpackUSBMessage(ref receivedDataBuffer, ref receiveCommand, ref commsComplete);
+                // receivedBytes is its length.
+                receivedBytes = unpackUSBMessage(ref receivedDataBuffer, ref receiveCommand, ref crcError);
 
                 // The reply must echo the same three command bytes. A mismatch is treated like a
                 // failed frame and retried after a pause.
                 if (sendCommand.SequenceEqual(receiveCommand))
                 {
-                    CRCError = false;
+                    commandMismatch = false;
                 }
                 else
                 {
                     Thread.Sleep(50);
                 }
 
-                if (commsComplete | CRCError)
+                if (crcError | commandMismatch)
                 {
                     retryCounter++;
                 }
@@ -1024,17 +1018,14 @@ namespace DataBadgerComms
         /// </summary>
         private void packUSBMessage(ref byte[] message)
         {
-            byte[] ptemp = new byte[] { command.STA };
-            byte b1 = command.ETX;
-            byte b2 = (byte)(message.Length + 2);
-            byte[] tempp = new byte[] { b2 };
-            tempp = tempp.Concat(message).ToArray();
-            byte b3 = computeCRC(tempp);
-            byte[] tempm = new byte[] { b3, b1 };
-            tempp = ptemp.Concat(tempp).ToArray();
-            tempp = tempp.Concat(tempm).ToArray();
+            byte[] frameStart = new byte[] { command.STA };
+            byte[] frame = new byte[] { (byte)(message.Length + 2) };
+            frame = frame.Concat(message).ToArray();
+            byte[] frameEnd = new byte[] { computeCRC(frame), command.ETX };
+            frame = frameStart.Concat(frame).ToArray();
+            frame = frame.Concat(frameEnd).ToArray();
 
-            message = tempp;
+            message = frame;
         }
 
         /// <summary>
@@ -1044,16 +1035,16 @@ namespace DataBadgerComms
         /// </summary>
         private int unpackUSBMessage(ref byte[] message, ref byte[] responseCommand, ref bool CRCError)
         {
-            byte[] temp = new byte[2048];
+            byte[] payload = new byte[2048];
             int messageLength = 0;
-            byte rCRC = 0;
-            byte mCRC = 0;
+            byte receivedCRC = 0;
+            byte computedCRC = 0;
             int STALocation = 0;
             int ETXLocation = 0;
             long iterator = 0;
-            long length = 0;
-            int tempMsgLength = 0;
-            int iterator2 = 0;
+            long dataOffset = 0;
+            int payloadLength = 0;
+            int dataIndex = 0;
 
             try
             {
@@ -1065,40 +1056,39 @@ namespace DataBadgerComms
                     if ((message[iterator - 1] == command.STA) && (message[iterator + messageLength] == command.ETX))
                     {
                         STALocation = (int)iterator - 1;
-                        ETXLocation = (int)iterator + (int)messageLength;
+                        ETXLocation = (int)iterator + messageLength;
                         break;
                     }
                 }
 
-                rCRC = message[ETXLocation - 1];
+                receivedCRC = message[ETXLocation - 1];
                 // The length byte counts the payload plus two, so this gives the payload size,
                 // which also includes the three command bytes.
-                tempMsgLength = (int)(messageLength - 2);
-                long longTempMsgLength = System.Convert.ToInt64(tempMsgLength);
+                payloadLength = messageLength - 2;
 
                 // Data starts five bytes after STA, past STA, the length byte and the three
                 // command bytes. Only data bytes go into the sum here; the command bytes are not
                 // added.
-                for (iterator2 = STALocation + 5; iterator2 < ETXLocation - 1; iterator2++)      // Skip the Message Length, re-calculated later by payload
+                for (dataIndex = STALocation + 5; dataIndex < ETXLocation - 1; dataIndex++)      // Skip the Message Length, re-calculated later by payload
                 {
-                    length = iterator2 - (STALocation + 5);
-                    if (length < longTempMsgLength)
+                    dataOffset = dataIndex - (STALocation + 5);
+                    if (dataOffset < payloadLength)
                     {
-                        temp[iterator2 - (STALocation + 5)] = message[iterator2];
-                        mCRC = (byte)(mCRC + message[iterator2]);
+                        payload[dataOffset] = message[dataIndex];
+                        computedCRC = (byte)(computedCRC + message[dataIndex]);
                     }
 
                 }
-                mCRC = (byte)(mCRC + messageLength);
+                computedCRC = (byte)(computedCRC + messageLength);
                 // The returned length is the data between the command bytes and the CRC. For
                 // example, with STA at 0 and ETX at 9, data runs over indexes 5 through 7, so the
                 // length is 3.
-                messageLength = (int)((ETXLocation - 1) - (STALocation + 5));
+                messageLength = (ETXLocation - 1) - (STALocation + 5);
                 responseCommand[0] = message[STALocation + 2];
                 responseCommand[1] = message[STALocation + 3];
                 responseCommand[2] = message[STALocation + 4];
 
-                if (rCRC != mCRC)
+                if (receivedCRC != computedCRC)
                 {
                     CRCError = true;
                 }
@@ -1112,7 +1102,7 @@ namespace DataBadgerComms
                 CRCError = true;
             }
 
-            message = temp;
+            message = payload;
 
             return messageLength;
         }
