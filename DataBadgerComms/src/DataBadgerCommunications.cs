@@ -22,7 +22,7 @@ namespace DataBadgerComms
         private const int SETTING_HEX = 4;
         private const int SETTING_BINARY = 5;
         private const int SETTING_FREQ = 6;
-        private const int SETTING_get_data = 8;
+        private const int SETTING_BYTE = 8;
         private const int SETTING_LIST = 11;
 
         private int commsTimeout = 750;
@@ -284,7 +284,7 @@ namespace DataBadgerComms
             for (int k = 0; k < sPortName.Length; k++)
             {
                 int idMismatches = 0;
-                var port = sPortName[k].ToString();
+                var port = sPortName[k];
                 SerialPort activePort = new SerialPort(port, serialBaud, Parity.None, 8, StopBits.One);
 
                 try
@@ -545,14 +545,14 @@ namespace DataBadgerComms
 
             if (receiveSize >= 0)
             {
-                byte[] dtemp = new byte[receiveSize];
+                byte[] labelBytes = new byte[receiveSize];
 
                 for (int i = 0; i < receiveSize; i++)
                 {
-                    dtemp[i] = receiveDataBytes[i];
+                    labelBytes[i] = receiveDataBytes[i];
                 }
 
-                targetDevice.deviceName = Encoding.Default.GetString(dtemp);
+                targetDevice.deviceName = Encoding.Default.GetString(labelBytes);
             }
 
             messageBytes = new byte[] { command.MBTC_TCPIP, command.MBTC_READ, command.DeviceModel };
@@ -561,14 +561,14 @@ namespace DataBadgerComms
 
             if (receiveSize >= 0)
             {
-                byte[] ptemp = new byte[receiveSize];
+                byte[] modelBytes = new byte[receiveSize];
 
                 for (int i = 0; i < receiveSize; i++)
                 {
-                    ptemp[i] = receiveDataBytes[i];
+                    modelBytes[i] = receiveDataBytes[i];
                 }
 
-                targetDevice.model = Encoding.Default.GetString(ptemp);
+                targetDevice.model = Encoding.Default.GetString(modelBytes);
             }
 
             messageBytes = new byte[] { command.MBTC_TCPIP, command.MBTC_READ, command.NumChannels };
@@ -580,7 +580,7 @@ namespace DataBadgerComms
                 return targetDevice;            // No Reply means we can't get any more info.
             }
 
-            byte[] ctemp = new byte[receiveSize];
+            byte[] channelBytes = new byte[receiveSize];
 
             // The first reply byte is the channel count, and the full reply is also kept as the
             // channels array.
@@ -588,10 +588,10 @@ namespace DataBadgerComms
 
             for (int i = 0; i < receiveSize; i++)
             {
-                ctemp[i] = receiveDataBytes[i];
+                channelBytes[i] = receiveDataBytes[i];
             }
 
-            targetDevice.channels = ctemp;
+            targetDevice.channels = channelBytes;
 
             return targetDevice;
         }
@@ -669,9 +669,9 @@ namespace DataBadgerComms
                 if (receiveSize <= 0)
                     readValue = Double.NaN;
                 else if (receiveSize == 1)
-                    readValue = (int)dData[0];
+                    readValue = dData[0];
                 else if (receiveSize == 4)
-                    readValue = (dData[0] << 24) + (dData[1] << 16) + (dData[2] << 08) + dData[3];
+                    readValue = (dData[0] << 24) + (dData[1] << 16) + (dData[2] << 8) + dData[3];
 
                 readValue = readValue / targetDevice.channelMultFactor[channel];
             }
@@ -683,7 +683,7 @@ namespace DataBadgerComms
             switch (target.commInterface)
             {
                 case 1:
-                    IPAddress ip = System.Net.IPAddress.Parse(target.commChannel);
+                    IPAddress ip = IPAddress.Parse(target.commChannel);
                     target.ipEndPoint = new IPEndPoint(ip, dataServerPort);
                     target.sListener = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
                     target.sListener.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 500);
@@ -1140,14 +1140,9 @@ namespace DataBadgerComms
             // post a receive.
             sendDone.WaitOne(commsTimeout);
 
-            StateObject state = new StateObject() { };
             responseLength = 0;
             Receive(targetDevice.sListener);
-            // This state object is a different instance from the one Receive hands to the socket,
-            // so setting Stop here does not reach ReceiveCallback.
-            state.Stop = false;     // This is the reply to the Write to the socket.
             receiveDone.WaitOne(commsTimeout);
-            state.Stop = true;      // give a stop with no data... 
             // This is capped at the 256-byte buffer size because responseLength keeps growing with
             // each callback while the copy always starts at index 0.
             receivedDataLength = Math.Min(responseLength, response.Length);       // Assigned immediately ...
@@ -1270,7 +1265,7 @@ namespace DataBadgerComms
             {
                 Socket client = (Socket)ar.AsyncState;
 
-                int bytesSent = client.EndSend(ar);
+                client.EndSend(ar);
 
                 sendDone.Set();
 
@@ -1305,25 +1300,22 @@ namespace DataBadgerComms
             {
                 case SETTING_STRING:
                     byte[] sLength = new byte[1];
-                    string stemp = "";
-
-                    stemp = (string)setting;
                     // The string's length is sent as a single byte, so strings over 255 characters
                     // wrap. Length counts UTF-16 chars, while GetBytes turns any non-ASCII char
                     // into '?'.
-                    sLength[0] = (byte)stemp.Length;                    //Number of bytes to transmit
+                    sLength[0] = (byte)setting.Length;                  //Number of bytes to transmit
                     sendMsg = sendMsg.Concat(sLength).ToArray();
-                    sendMsg = sendMsg.Concat(Encoding.ASCII.GetBytes(stemp)).ToArray();       //ASCII to byte encoding of widget text input
+                    sendMsg = sendMsg.Concat(Encoding.ASCII.GetBytes(setting)).ToArray();       //ASCII to byte encoding of widget text input
                     break;
                 case SETTING_NUMBER:
                     // No write on SETTING_NUMBER
                     break;
                 case SETTING_ARRAY:
                     // Match the setting string to the available options for device label.
-                    var options = (string[])targetDevice.dataSettingsOptions[parameter];
+                    var options = targetDevice.dataSettingsOptions[parameter];
                     byte[] index = new byte[1];
                     // First need to know where this label exists on the device.
-                    index[0] = (byte)Array.IndexOf(options, (string)setting);
+                    index[0] = (byte)Array.IndexOf(options, setting);
                     // Even on success, errorString is set to the chosen index.
                     errorString = index[0].ToString();
                     if (index[0] == 255)            // No match on availlable indices, out of bounds in the mbtc controller...                   
@@ -1342,18 +1334,15 @@ namespace DataBadgerComms
                     break;
                 case SETTING_FREQ:
 
-                    bool freqSuccess;
-                    double midResult;
-                    freqSuccess = double.TryParse(setting, out midResult)           // a value beyond the int range once scaled is refused too
-                        && Math.Abs(midResult * Convert.ToDouble(targetDevice.dataSettingsOptions[parameter][0])) <= int.MaxValue;
+                    bool freqSuccess = double.TryParse(setting, out double parsedValue)           // a value beyond the int range once scaled is refused too
+                        && Math.Abs(parsedValue * Convert.ToDouble(targetDevice.dataSettingsOptions[parameter][0])) <= int.MaxValue;
 
                     if (freqSuccess)
                     {
                         // The first option string doubles as a scale factor. For example, 50.5
                         // with a factor of 10 is sent big-endian as 505, which is 0, 0, 1, 249.
                         double mult = Convert.ToDouble(targetDevice.dataSettingsOptions[parameter][0]); // Use first option as mult factor
-                        var dtemp = midResult * mult;
-                        int writeValue = Convert.ToInt32(dtemp);
+                        int writeValue = Convert.ToInt32(parsedValue * mult);
                         byte[] tempMessage = new byte[4];
                         tempMessage[0] = (byte)(writeValue >> 24);
                         tempMessage[1] = (byte)(writeValue >> 16);
@@ -1468,9 +1457,9 @@ namespace DataBadgerComms
                         case SETTING_ARRAY:     //3
                             var options = targetDevice.dataSettingsOptions[parameter];
                             // An index outside the option list leaves the previous value in place.
-                            if ((int)receiveMsg[0] < options.Length)
+                            if (receiveMsg[0] < options.Length)
                             {
-                                targetDevice.dataSettingsValue[parameter] = options[(int)receiveMsg[0]];      // 0-based
+                                targetDevice.dataSettingsValue[parameter] = options[receiveMsg[0]];      // 0-based
                             }
                             break;
                         case SETTING_HEX:       //4
@@ -1500,11 +1489,11 @@ namespace DataBadgerComms
                                 double rdmult = Convert.ToDouble(rdOptions[0]);
                                 // Bytes are decoded big-endian and divided by the first option,
                                 // mirroring the frequency write.
-                                double readValue = (((dData[0] << 24) + (dData[1] << 16) + (dData[2] << 08) + dData[3]) / rdmult);
+                                double readValue = (((dData[0] << 24) + (dData[1] << 16) + (dData[2] << 8) + dData[3]) / rdmult);
                                 targetDevice.dataSettingsValue[parameter] = readValue.ToString();
                             }
                             break;
-                        case SETTING_get_data://8
+                        case SETTING_BYTE:        //8
                             targetDevice.dataSettingsValue[parameter] = (receiveMsg[0]).ToString();
                             break;
                     }
@@ -1535,22 +1524,19 @@ namespace DataBadgerComms
             {
                 case SETTING_STRING:
                     byte[] sLength = new byte[1];
-                    string stemp = "";
-
-                    stemp = (string)setting;
-                    sLength[0] = (byte)stemp.Length;                    //Number of bytes to transmit
+                    sLength[0] = (byte)setting.Length;                  //Number of bytes to transmit
                     sendMsg = sendMsg.Concat(sLength).ToArray();
-                    sendMsg = sendMsg.Concat(Encoding.ASCII.GetBytes(stemp)).ToArray();// ASCII to byte encoding of widget text input
+                    sendMsg = sendMsg.Concat(Encoding.ASCII.GetBytes(setting)).ToArray();// ASCII to byte encoding of widget text input
                     break;
                 case SETTING_NUMBER:
                     // No write on SETTING_NUMBER
                     break;
                 case SETTING_ARRAY:
                     // Match the setting string to the available options for device label.
-                    var options = (string[])targetDevice.deviceSettingsOptions[parameter];
+                    var options = targetDevice.deviceSettingsOptions[parameter];
                     byte[] index = new byte[1];
                     // First need to know where this label exists on the device.
-                    index[0] = (byte)Array.IndexOf(options, (string)setting);
+                    index[0] = (byte)Array.IndexOf(options, setting);
                     errorString = index[0].ToString();
                     if (index[0] == 255)            // No match on availlable indices, out of bounds in the mbtc controller...                   
                     {
@@ -1568,16 +1554,13 @@ namespace DataBadgerComms
                     break;
                 case SETTING_FREQ:
 
-                    bool freqSuccess;
-                    double midResult;
-                    freqSuccess = double.TryParse(setting, out midResult)           // a value beyond the int range once scaled is refused too
-                        && Math.Abs(midResult * Convert.ToDouble(targetDevice.deviceSettingsOptions[parameter][0])) <= int.MaxValue;
+                    bool freqSuccess = double.TryParse(setting, out double parsedValue)           // a value beyond the int range once scaled is refused too
+                        && Math.Abs(parsedValue * Convert.ToDouble(targetDevice.deviceSettingsOptions[parameter][0])) <= int.MaxValue;
 
                     if (freqSuccess)
                     {
                         double mult = Convert.ToDouble(targetDevice.deviceSettingsOptions[parameter][0]); // Use first option as mult factor
-                        var dtemp = midResult * mult;
-                        int writeValue = Convert.ToInt32(dtemp);
+                        int writeValue = Convert.ToInt32(parsedValue * mult);
                         byte[] tempMessage = new byte[4];
                         tempMessage[0] = (byte)(writeValue >> 24);
                         tempMessage[1] = (byte)(writeValue >> 16);
@@ -1703,9 +1686,9 @@ namespace DataBadgerComms
                             break;
                         case SETTING_ARRAY:
                             var options = targetDevice.deviceSettingsOptions[parameter];
-                            if ((int)receiveMsg[0] < options.Length)
+                            if (receiveMsg[0] < options.Length)
                             {
-                                targetDevice.deviceSettingsValue[parameter] = options[(int)receiveMsg[0]];      // 0-based
+                                targetDevice.deviceSettingsValue[parameter] = options[receiveMsg[0]];      // 0-based
                             }
                             break;
                         case SETTING_HEX:
@@ -1733,11 +1716,11 @@ namespace DataBadgerComms
                             {
                                 var rdOptions = targetDevice.deviceSettingsOptions[parameter];
                                 double rdmult = Convert.ToDouble(rdOptions[0]);
-                                double readValue = (((dData[0] << 24) + (dData[1] << 16) + (dData[2] << 08) + dData[3]) / rdmult);
+                                double readValue = (((dData[0] << 24) + (dData[1] << 16) + (dData[2] << 8) + dData[3]) / rdmult);
                                 targetDevice.deviceSettingsValue[parameter] = readValue.ToString();
                             }
                             break;
-                        case SETTING_get_data:
+                        case SETTING_BYTE:
                             targetDevice.deviceSettingsValue[parameter] = (receiveMsg[0]).ToString();
                             break;
                         case SETTING_LIST:
