@@ -161,11 +161,11 @@ namespace BadgerViewSetup
                         case 0x02:      //string w/ file output
                             break;
                         case 0x03:      //list string
-                            string[] stringarray = targetDevice.deviceSettingsOptions[x];
+                            string[] options = targetDevice.deviceSettingsOptions[x];
                             // The first reply byte is used as an index into the stored options, so
                             // a byte at or beyond the option count throws and ends the whole read
                             // with error 3.
-                            targetDevice.deviceSettingsValue[x] = stringarray[replyBuffer[0]];
+                            targetDevice.deviceSettingsValue[x] = options[replyBuffer[0]];
                             break;
                         case 0x04:      //list string w/ file output
                             break;
@@ -178,15 +178,15 @@ namespace BadgerViewSetup
                             targetDevice.deviceSettingsValue[x] = BitConverter.ToString(data);
                             break;
                         case 0x06:  //number output / single byte
-                            byte[] data1 = new byte[recBytes];
+                            data = new byte[recBytes];
                             for (int i = 0; i < recBytes; i++)
                             {
-                                data1[i] = replyBuffer[i];
+                                data[i] = replyBuffer[i];
                             }
                             // The four bytes are read big-endian and divided by the first option
                             // string as the scale factor. The reply must hold at least four bytes
                             // or the indexing throws and the outer catch sets error to 3.
-                            double convertedOutput = ((data1[0] << 24) + (data1[1] << 16) + (data1[2] << 8) + (data1[3])) / Convert.ToDouble(targetDevice.deviceSettingsOptions[x][0]);
+                            double convertedOutput = ((data[0] << 24) + (data[1] << 16) + (data[2] << 8) + (data[3])) / Convert.ToDouble(targetDevice.deviceSettingsOptions[x][0]);
                             targetDevice.deviceSettingsValue[x] = convertedOutput.ToString();
                             break;
                         case 0x07:  //hex output / fixed
@@ -255,10 +255,8 @@ namespace BadgerViewSetup
                             // after its first and second digits. Example: 0x0102 is 258, which is
                             // shown as "2.5.8". A value with fewer than three digits makes the
                             // second Insert throw.
-                            Int16 data11 = (Int16)((replyBuffer[0] << 8) + replyBuffer[1]);
-                            string data12 = data11.ToString();
-                            string data13 = data12.Insert(1, ".");
-                            targetDevice.deviceSettingsValue[x] = data13.Insert(3, ".");
+                            Int16 twoByteValue = (Int16)((replyBuffer[0] << 8) + replyBuffer[1]);
+                            targetDevice.deviceSettingsValue[x] = twoByteValue.ToString().Insert(1, ".").Insert(3, ".");
                             break;
                     }
                 }
@@ -327,34 +325,33 @@ namespace BadgerViewSetup
                         case 0x02:      //string w/ file output
                             break;
                         case 0x03:      //list string
-                            string[] stringarray = targetDevice.dataSettingsOptions[x];
+                            string[] options = targetDevice.dataSettingsOptions[x];
                             // Any exception here, including an index outside the options, ends
                             // the loop and disconnects, and the caller gets no error code.
-                            targetDevice.dataSettingsValue[x] = stringarray[replyBuffer[0]];
+                            targetDevice.dataSettingsValue[x] = options[replyBuffer[0]];
                             break;
                         case 0x04:      //list string w/ file output
                             break;
                         case 0x05:      //set hex bytes 
-                            byte[] data3 = new byte[recBytes];
+                            byte[] hexBytes = new byte[recBytes];
                             for (int i = 0; i < recBytes; i++)
                             {
-                                data3[i] = replyBuffer[i];
+                                hexBytes[i] = replyBuffer[i];
                             }
-                            targetDevice.dataSettingsValue[x] = BitConverter.ToString(data3);
+                            targetDevice.dataSettingsValue[x] = BitConverter.ToString(hexBytes);
                             break;
                         case 0x06:  //number output
-                             byte[] data4 = new byte[recBytes];
+                            byte[] numberBytes = new byte[recBytes];
                             for (int i = 0; i < recBytes; i++)
                             {
-                                data4[i] = replyBuffer[i];
+                                numberBytes[i] = replyBuffer[i];
                             }
-                            string[] temp = targetDevice.dataSettingsOptions[x];
-                            double factor = Convert.ToDouble(temp[0]);
+                            double factor = Convert.ToDouble(targetDevice.dataSettingsOptions[x][0]);
                             // The four reply bytes are read big-endian and divided by the first
                             // option string as the scale factor. Example: bytes 00 00 04 D2 give
                             // 1234, and with a factor of 100 the shown value is 12.34. A leading
                             // byte of 0x80 or more overflows int into a negative value.
-                            double convertedOutput = ((data4[0] << 24) + (data4[1] << 16) + (data4[2] << 8) + (data4[3])) / factor;
+                            double convertedOutput = ((numberBytes[0] << 24) + (numberBytes[1] << 16) + (numberBytes[2] << 8) + (numberBytes[3])) / factor;
                             targetDevice.dataSettingsValue[x] = convertedOutput.ToString();
                             break;
                         case 0x07:  //hex output / fixed
@@ -412,11 +409,11 @@ namespace BadgerViewSetup
                 case 2:         //Restricted
                     break;
                 case 3:         //List String
-                    var maclist = targetDevice.deviceSettingsOptions[currentRow];
+                    var options = targetDevice.deviceSettingsOptions[currentRow];
                     // IndexOf returns -1 when the text is not one of the options, and the byte
                     // cast turns that into 0xFF, which is what gets sent.
-                    var datalenReg1 = new[] { (byte)Array.IndexOf(maclist, data) };
-                    commandBuff = commandBuff.Concat(datalenReg1).ToArray();
+                    var indexByte = new[] { (byte)Array.IndexOf(options, data) };
+                    commandBuff = commandBuff.Concat(indexByte).ToArray();
                     break;
                 case 4:         //Restricted
                     break;
@@ -427,8 +424,8 @@ namespace BadgerViewSetup
                     commandBuff = commandBuff.Concat(payload).ToArray();
                     break;
                 case 0x06:      //update number for parsing
-                    bool inputCheck = double.TryParse(data, out double temp4)       // a value beyond the int range once scaled is bad input too
-                        && Math.Abs(temp4 * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0])) <= int.MaxValue;
+                    bool inputCheck = double.TryParse(data, out double parsedValue)       // a value beyond the int range once scaled is bad input too
+                        && Math.Abs(parsedValue * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0])) <= int.MaxValue;
                     if (inputCheck)
                     {                        
                         
@@ -436,10 +433,10 @@ namespace BadgerViewSetup
                         // factor before it is rounded to an int, so with a factor of 100, "12.34"
                         // becomes 1234 and is sent big-endian as 00 00 04 D2. Convert.ToInt32
                         // rounds half to even.
-                        double temp5 = Convert.ToDouble(data) * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0]); ;                                              
-                        int temp2 = Convert.ToInt32(temp5);                                                
-                        var datalenReg2 = new[] { (byte)(temp2 >> 24), (byte)(temp2 >> 16), (byte)(temp2 >> 8), (byte)temp2 };            //parameters need to be byte values
-                        commandBuff = commandBuff.Concat(datalenReg2).ToArray();                        
+                        double scaledValue = parsedValue * Convert.ToDouble(targetDevice.deviceSettingsOptions[currentRow][0]);                                              
+                        int sendValue = Convert.ToInt32(scaledValue);                                                
+                        var valueBytes = new[] { (byte)(sendValue >> 24), (byte)(sendValue >> 16), (byte)(sendValue >> 8), (byte)sendValue };            //parameters need to be byte values
+                        commandBuff = commandBuff.Concat(valueBytes).ToArray();                        
                     }                 
                     else
                     {                        
@@ -472,7 +469,7 @@ namespace BadgerViewSetup
                     }
                     break;                    
                 case 0x0B:      //list index
-                    byte countPlus = 0x00;
+                    byte optionIndex = 0x00;
                     
 
                     for (int i = 0; i < targetDevice.deviceSettingsOptions[currentRow].Length; i++)
@@ -481,11 +478,11 @@ namespace BadgerViewSetup
                         {
                             // When no option matches, index 0 is sent. If names repeat, the last
                             // match wins.
-                            countPlus = ((byte)(i));
+                            optionIndex = (byte)i;
                         }
                     }
 
-                    var byteList = new[] { countPlus };
+                    var byteList = new[] { optionIndex };
                     commandBuff = commandBuff.Concat(byteList).ToArray();
 
                     break;
@@ -535,9 +532,9 @@ namespace BadgerViewSetup
                 case 0x02:         //Restricted
                     break;
                 case 0x03:         //List String
-                    string[] temp = targetDevice.dataSettingsOptions[currentRow];
-                    var datalenReg1 = new[] { (byte)Array.IndexOf(temp, data) };
-                    commandBuff = commandBuff.Concat(datalenReg1).ToArray();
+                    string[] options = targetDevice.dataSettingsOptions[currentRow];
+                    var indexByte = new[] { (byte)Array.IndexOf(options, data) };
+                    commandBuff = commandBuff.Concat(indexByte).ToArray();
                     break;
                 case 0x04:         //Restricted
                     break;
@@ -546,17 +543,17 @@ namespace BadgerViewSetup
                     commandBuff = commandBuff.Concat(payload).ToArray();
                     break;
                 case 0x06:      //update number for parsing
-                    bool inputCheck = double.TryParse(data, out double temp4)       // a value beyond the int range once scaled is bad input too
-                        && Math.Abs(temp4 * Convert.ToDouble(targetDevice.dataSettingsOptions[currentRow][0])) <= int.MaxValue;
+                    bool inputCheck = double.TryParse(data, out double parsedValue)       // a value beyond the int range once scaled is bad input too
+                        && Math.Abs(parsedValue * Convert.ToDouble(targetDevice.dataSettingsOptions[currentRow][0])) <= int.MaxValue;
                     if (inputCheck)
                     {
                         // The factor comes from the first option string, which matches the read
                         // path in updateDataSettingInfo. Example: "1.5" with a factor of 1000
                         // sends 1500 as 00 00 05 DC.
-                        double temp5 = Convert.ToDouble(data) * Convert.ToDouble(targetDevice.dataSettingsOptions[currentRow][0]);                        
-                        int temp2 = Convert.ToInt32(temp5);
-                        var datalenReg2 = new[] { (byte)(temp2 >> 24), (byte)(temp2 >> 16), (byte)(temp2 >> 8), (byte)temp2 };            //parameters need to be byte values
-                        commandBuff = commandBuff.Concat(datalenReg2).ToArray();
+                        double scaledValue = parsedValue * Convert.ToDouble(targetDevice.dataSettingsOptions[currentRow][0]);                        
+                        int sendValue = Convert.ToInt32(scaledValue);
+                        var valueBytes = new[] { (byte)(sendValue >> 24), (byte)(sendValue >> 16), (byte)(sendValue >> 8), (byte)sendValue };            //parameters need to be byte values
+                        commandBuff = commandBuff.Concat(valueBytes).ToArray();
                     }
                     else
                     {
